@@ -754,10 +754,8 @@ namespace Dormelia.CX
 				// Extract version and check for valid value
 				byte version = Packet.Extract_U8 ();
 				byte format = Packet.Extract_U8 ();
-				// Both bytes must be wrong to reject the packet: a version other than 1 passes
-				// when the format byte is 0, and a format other than 0 passes when the version is
-				// 1.
-				if (version != 1 && format != 0)
+				// Either a version other than 1 or a format other than 0 rejects the packet.
+				if (version != 1 || format != 0)
 					throw new CXException ("DeviceInfo.PacketDecode: " +
 						"Unsupported packet format.");
 
