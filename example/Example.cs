@@ -26,9 +26,10 @@ class Example
 		Factory.FlashWrite (0x1000, Encoding.UTF8.GetBytes ("Hello, flash"));
 		Console.WriteLine ("Flash: {0}", Encoding.UTF8.GetString (Factory.FlashRead (0x1000, 12)));
 
-		Sample Sample = Factory.CalibrateSample ("2048,1024,2048,1024,2048,1024", 3072, 2048, 1024, 21.5);
+		Sample Reading = Factory.CalibrateSample ("2048,1024,2048,1024,2048,1024",
+		                                          3072, 2048, 1024, 21.5);
 		Console.WriteLine ("Sample: X {0} g, Y {1} g, Z {2} g, {3} °C",
-		                   Sample.Acceleration_X, Sample.Acceleration_Y, Sample.Acceleration_Z,
-		                   Sample.Temperature);
+		                   Reading.Acceleration_X, Reading.Acceleration_Y, Reading.Acceleration_Z,
+		                   Reading.Temperature);
 	}
 }
